@@ -27,7 +27,7 @@ public interface ICloudApi
     Task<CloudTokens> RefreshAsync(string refreshToken, CancellationToken cancellationToken);
 
     /// <summary>Appel RPC PostgREST authentifié (<c>/rest/v1/rpc/&lt;name&gt;</c>).</summary>
-    Task<JsonNode?> RpcAsync(string function, object? arguments, string accessToken, CancellationToken cancellationToken);
+    Task<JsonNode?> RpcAsync(string function, object? arguments, string? accessToken, CancellationToken cancellationToken);
 
     /// <summary>Lecture PostgREST authentifiée (<c>/rest/v1/...</c>, RLS côté base).</summary>
     Task<JsonArray> SelectAsync(string query, string accessToken, CancellationToken cancellationToken);
@@ -35,7 +35,7 @@ public interface ICloudApi
     /// <summary>Appel d'une Edge Function (<c>/functions/v1/&lt;name&gt;</c>, corps JSON). Renvoie le statut HTTP en
     /// plus du corps, sans lever d'exception sur un statut d'échec ; seules les pannes de transport lèvent
     /// <see cref="CloudException"/>.</summary>
-    Task<(HttpStatusCode Status, JsonNode? Body)> InvokeFunctionAsync(string name, object body, string accessToken,
+    Task<(HttpStatusCode Status, JsonNode? Body)> InvokeFunctionAsync(string name, object body, string? accessToken,
         CancellationToken cancellationToken);
 }
 
@@ -65,7 +65,7 @@ public sealed class CloudApi : ICloudApi
     public Task<CloudTokens> RefreshAsync(string refreshToken, CancellationToken cancellationToken) =>
         TokenAsync("refresh_token", new { refresh_token = refreshToken }, cancellationToken);
 
-    public async Task<JsonNode?> RpcAsync(string function, object? arguments, string accessToken, CancellationToken cancellationToken)
+    public async Task<JsonNode?> RpcAsync(string function, object? arguments, string? accessToken, CancellationToken cancellationToken)
     {
         using var request = Request(HttpMethod.Post, "rest/v1/rpc/" + function, accessToken, arguments);
         var text = await SendAsync(request, cancellationToken).ConfigureAwait(false);
@@ -80,7 +80,7 @@ public sealed class CloudApi : ICloudApi
     }
 
     public async Task<(HttpStatusCode Status, JsonNode? Body)> InvokeFunctionAsync(string name, object body,
-        string accessToken, CancellationToken cancellationToken)
+        string? accessToken, CancellationToken cancellationToken)
     {
         using var request = Request(HttpMethod.Post, "functions/v1/" + name, accessToken, body);
         using var response = await SafeSendAsync(request, cancellationToken).ConfigureAwait(false);

@@ -17,7 +17,7 @@ public sealed class CloudPairingClient(ICloudApi api, CloudEndpoint endpoint, Ti
         var result = await api.RpcAsync(
             "start_pc_pairing",
             new { p_pc_name = name.Length > 60 ? name[..60] : name },
-            cancellationToken: cancellationToken).ConfigureAwait(false);
+            accessToken: null, cancellationToken: cancellationToken).ConfigureAwait(false);
 
         var code = result?["code"]?.GetValue<string>();
         var secret = result?["secret"]?.GetValue<string>();
@@ -40,7 +40,7 @@ public sealed class CloudPairingClient(ICloudApi api, CloudEndpoint endpoint, Ti
         var (status, body) = await api.InvokeFunctionAsync(
             "pc-finish-pairing",
             new { code = ticket.Code, secret = ticket.Secret },
-            cancellationToken: cancellationToken).ConfigureAwait(false);
+            accessToken: null, cancellationToken: cancellationToken).ConfigureAwait(false);
 
         if (status == HttpStatusCode.Accepted)
         {

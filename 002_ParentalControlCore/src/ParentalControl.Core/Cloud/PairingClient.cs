@@ -9,6 +9,6 @@ public sealed record CloudPairingTicket(string Code, string Secret, DateTimeOffs
     public string QrPayload => "drarotec://pc?code=" + Code;
 }
 
-public enum CloudPairingState { Paired, Expired, Invalid, Network }
+public enum CloudPairingState { Waiting, Paired, Failed, Expired, Invalid, Network }
 
 public sealed record CloudPairingResult(CloudPairingState State, CloudLink? Link, string Message);

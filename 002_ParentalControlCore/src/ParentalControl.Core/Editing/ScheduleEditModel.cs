@@ -27,6 +27,40 @@ public sealed class ScheduleEditModel : ObservableObject
 
     public DayEditModel this[DayOfWeek day] => Days.First(d => d.Day == day);
 
+    /// <summary>Édition d'un planning enregistré ; sans planning, la proposition de départ.</summary>
+    public static ScheduleEditModel FromConfig(ScheduleConfig? config)
+    {
+        var model = new ScheduleEditModel { ChildUserName = config?.ChildAccount.UserName ?? string.Empty };
+        foreach (var day in model.Days)
+        {
+            if (config is null)
+            {
+                ApplyStarterRules(day);
+                continue;
+            }
+
+            if (!config.Days.TryGetValue(day.Day, out var rule) || rule.AllowedRanges.Count == 0)
+            {
+                continue;
+            }
+
+            day.IsAllowed = true;
+            foreach (var range in rule.AllowedRanges)
+            {
+                day.Ranges.Add(new TimeRangeEditModel(TimeText.Format(range.StartOffset), TimeText.Format(range.EndOffset)));
+            }
+
+            day.HasQuota = rule.DailyQuotaMinutes is not null;
+            if (rule.DailyQuotaMinutes is { } quota)
+            {
+                day.QuotaHours = (quota / 60).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                day.QuotaMinutes = (quota % 60).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            }
+        }
+
+        return model;
+    }
+
     /// <summary>Recopie un jour (typiquement le lundi) sur les autres jours cochés.</summary>
     public void CopyDay(DayOfWeek source, IEnumerable<DayOfWeek> targets)
     {

@@ -48,7 +48,7 @@ public static class FirewallPolicyBuilder
         {
             rules.Add(new FirewallRule(
                 "Enfant : DNS direct vers Internet", FirewallScope.ChildAccount,
-                [17, 6], DnsPorts, []));
+                [17, 6], DnsPorts, [], ExceptLoopback: true));
             rules.Add(new FirewallRule(
                 "Enfant : DNS sur HTTPS (résolveurs publics)", FirewallScope.ChildAccount,
                 [6, 17], [443], DohEndpoints.Addresses, ExceptLoopback: false));
@@ -58,10 +58,10 @@ public static class FirewallPolicyBuilder
         {
             rules.Add(new FirewallRule(
                 "Enfant : VPN (ports usuels)", FirewallScope.ChildAccount,
-                [17, 6], VpnPorts, []));
+                [17, 6], VpnPorts, [], ExceptLoopback: false));
             rules.Add(new FirewallRule(
                 "Enfant : VPN PPTP (GRE)", FirewallScope.ChildAccount,
-                [47], [], []));
+                [47], [], [], ExceptLoopback: false));
         }
     }
 

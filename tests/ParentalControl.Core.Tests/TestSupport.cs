@@ -1,0 +1,38 @@
+using System.Security.Cryptography;
+using ParentalControl.Core.Storage;
+
+namespace ParentalControl.Core.Tests;
+
+/// <summary>Chiffrement des tests (DPAPI n'existe que sous Windows) : refuse un contenu modifié.</summary>
+public sealed class TestProtector : IPayloadProtector
+{
+    private static readonly byte[] Key = SHA256.HashData("tests"u8.ToArray());
+
+    public byte[] Protect(byte[] plaintext)
+    {
+        var nonce = RandomNumberGenerator.GetBytes(12);
+        var result = new byte[12 + 16 + plaintext.Length];
+        nonce.CopyTo(result, 0);
+        using var aes = new AesGcm(Key, 16);
+        aes.Encrypt(nonce, plaintext, result.AsSpan(28), result.AsSpan(12, 16));
+        return result;
+    }
+
+    public byte[] Unprotect(byte[] protectedValue)
+    {
+        if (protectedValue.Length < 28)
+            throw new CryptographicException("Trop court.");
+        var plaintext = new byte[protectedValue.Length - 28];
+        using var aes = new AesGcm(Key, 16);
+        aes.Decrypt(protectedValue.AsSpan(0, 12), protectedValue.AsSpan(28), protectedValue.AsSpan(12, 16), plaintext);
+        return plaintext;
+    }
+}
+
+/// <summary>Dossier temporaire effacé à la fin du test.</summary>
+public sealed class TempDirectory : IDisposable
+{
+    public string Path { get; } = Directory.CreateTempSubdirectory("pc-tests-").FullName;
+
+    public void Dispose() => Directory.Delete(Path, recursive: true);
+}
