@@ -63,7 +63,7 @@ public sealed class ParentalControlAdministration
             if (!document.RootElement.TryGetProperty(ServiceName, out var section)) return null;
             string? Read(string name) =>
                 section.TryGetProperty(name, out var value) ? value.GetString() : null;
-            return CloudEndpoint.TryCreate(Read("CloudUrl"), Read("CloudAnonKey"), allowGuessing: false);
+            return CloudEndpoint.TryCreate(Read("CloudUrl"), Read("CloudAnonKey"), allowInsecureLoopback: false);
         }
         catch (JsonException) { return null; }
     }
@@ -330,8 +330,8 @@ public sealed class ParentalControlAdministration
             {
                 System.ServiceProcess.ServiceControllerStatus.Running => ServiceState.Running,
                 System.ServiceProcess.ServiceControllerStatus.Stopped => ServiceState.Stopped,
-                System.ServiceProcess.ServiceControllerStatus.StartPending => ServiceState.Starting,
-                System.ServiceProcess.ServiceControllerStatus.StopPending => ServiceState.Stopping,
+                System.ServiceProcess.ServiceControllerStatus.StartPending => ServiceState.StartPending,
+                System.ServiceProcess.ServiceControllerStatus.StopPending => ServiceState.StopPending,
                 _ => ServiceState.Other,
             };
         }
@@ -504,7 +504,7 @@ public sealed class ParentalControlAdministration
         if (link is null) return AdminResult.Ok("Ce PC n'était relié à aucun compte Drarotec.");
 
         var messages = new List<string> { "Liaison retirée : le service se déconnecte dans les 30 secondes." };
-        var endpoint = CloudEndpoint.TryCreate(link.ServerUrl, Cloud?.AnonKey, allowGuessing: false);
+        var endpoint = CloudEndpoint.TryCreate(link.ServerUrl, Cloud?.AnonKey, allowInsecureLoopback: false);
         if (endpoint is not null)
         {
             try
@@ -583,7 +583,7 @@ public sealed class ParentalControlAdministration
 
         var log = new StringWriter();
         var applied = BrowserPolicyRegistryApplier.ApplyNowEvenIfLoggedOff(
-            sid, BrowserPolicyBuilder.Build(filter, familySafeSearch: true), log);
+            sid, BrowserPolicyBuilder.Build(filter), log);
         var error = log.ToString().Trim();
         var message = applied
             ? "Règles des navigateurs de l'enfant mises à jour."
