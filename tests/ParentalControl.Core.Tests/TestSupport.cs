@@ -36,3 +36,23 @@ public sealed class TempDirectory : IDisposable
 
     public void Dispose() => Directory.Delete(Path, recursive: true);
 }
+
+/// <summary>Horloge dont l'heure murale et le compteur monotone avancent séparément.</summary>
+public sealed class SplitClock : TimeProvider
+{
+    public DateTimeOffset Wall { get; set; } = new(2026, 12, 7, 12, 0, 0, TimeSpan.Zero);
+
+    public long Ticks { get; set; }
+
+    public void Advance(TimeSpan elapsed)
+    {
+        Wall += elapsed;
+        Ticks += elapsed.Ticks;
+    }
+
+    public override DateTimeOffset GetUtcNow() => Wall;
+
+    public override long GetTimestamp() => Ticks;
+
+    public override long TimestampFrequency => TimeSpan.TicksPerSecond;
+}
