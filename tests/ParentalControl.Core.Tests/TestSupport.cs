@@ -56,3 +56,19 @@ public sealed class SplitClock : TimeProvider
 
     public override long TimestampFrequency => TimeSpan.TicksPerSecond;
 }
+
+/// <summary>Serveur joué par le test : chaque requête reçue est gardée, la réponse vient de <c>respond</c>.</summary>
+public sealed class FakeServer(Func<HttpRequestMessage, string, HttpResponseMessage> respond) : HttpMessageHandler
+{
+    public List<(HttpRequestMessage Request, string Body)> Requests { get; } = [];
+
+    public static HttpResponseMessage Json(string json, System.Net.HttpStatusCode status = System.Net.HttpStatusCode.OK) =>
+        new(status) { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        var body = request.Content is null ? string.Empty : await request.Content.ReadAsStringAsync(cancellationToken);
+        Requests.Add((request, body));
+        return respond(request, body);
+    }
+}
