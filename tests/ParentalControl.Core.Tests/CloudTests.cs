@@ -143,6 +143,34 @@ public sealed class CloudTests
     }
 
     [Fact]
+    public async Task FullSyncReportsUnreadableDesiredSettingsWithTheirVersionAndGoesOn()
+    {
+        using var pc = new SupervisorHarness();
+        pc.Configure();
+        var server = new FakeServer((request, _) => Path(request) switch
+        {
+            "/auth/v1/token" => FakeServer.Json("""{ "access_token": "acc", "refresh_token": "ref", "expires_in": 3600 }"""),
+            "/rest/v1/commands" => FakeServer.Json("[]"),
+            "/rest/v1/pc_settings" => FakeServer.Json("""
+                [ { "desired": { "schedule": { "days": { "Friday": { "dailyQuotaMinutes": "beaucoup" } } } },
+                    "desired_version": 9, "applied_version": 8 } ]
+                """),
+            _ => new HttpResponseMessage(HttpStatusCode.NoContent),
+        });
+        var api = new CloudApi(new HttpClient(server), Endpoint, pc.Time);
+        var remote = new RemoteControlHandler(pc.Supervisor, new BlockLog(pc.Time, null, NullLogger<BlockLog>.Instance), NullLogger<RemoteControlHandler>.Instance);
+        var sync = new CloudSync(api, new CloudSession(api, Link, pc.Time), pc.Supervisor, remote, pc.Outbox, pc.Time, NullLogger.Instance);
+
+        await sync.SyncFullAsync(CancellationToken.None);
+
+        string[] Bodies(string path) => server.Requests.Where(r => Path(r.Request) == path).Select(r => r.Body).ToArray();
+        var reported = JsonNode.Parse(Assert.Single(Bodies("/rest/v1/rpc/pc_report_settings")))!;
+        Assert.Equal(9, reported["p_applied_version"]!.GetValue<int>());
+        Assert.Equal(["Horaires : réglages illisibles."], reported["p_errors"]!.AsArray().Select(e => e!.GetValue<string>()));
+        Assert.Single(Bodies("/rest/v1/rpc/pc_upload_history"));
+    }
+
+    [Fact]
     public void RealtimeMessagesAreClassifiedAndTheJoinCarriesTheFiltersAndToken()
     {
         var channel = new RealtimeChannel();

@@ -248,7 +248,7 @@ public sealed class CloudSync(
 
         if (desired["schedule"] is JsonObject schedule)
         {
-            Collect(errors, "Horaires", new RpcRequest
+            Collect(errors, "Horaires", () => new RpcRequest
             {
                 Method = "set_schedule",
                 Schedule = schedule.Deserialize<RemoteSchedule>(JsonDefaults.Options),
@@ -257,7 +257,7 @@ public sealed class CloudSync(
 
         if (desired["webFilter"] is JsonObject filter)
         {
-            Collect(errors, "Sites", new RpcRequest
+            Collect(errors, "Sites", () => new RpcRequest
             {
                 Method = "set_web_filter",
                 WebFilter = filter.Deserialize<RemoteWebFilter>(JsonDefaults.Options),
@@ -267,12 +267,12 @@ public sealed class CloudSync(
         return errors;
     }
 
-    private void Collect(List<string> errors, string part, RpcRequest request)
+    private void Collect(List<string> errors, string part, Func<RpcRequest> request)
     {
         RpcResponse response;
         try
         {
-            response = remoteControl.Handle(request);
+            response = remoteControl.Handle(request());
         }
         catch (JsonException)
         {
