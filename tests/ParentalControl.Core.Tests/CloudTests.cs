@@ -95,6 +95,13 @@ public sealed class CloudTests
         Assert.Equal("""{"email":"pc-1@drarotec.test","password":"mdp"}""", server.Requests[0].Body);
     }
 
+    private static CloudSync NewSync(SupervisorHarness pc, FakeServer server)
+    {
+        var api = new CloudApi(new HttpClient(server), Endpoint, pc.Time);
+        var remote = new RemoteControlHandler(pc.Supervisor, new BlockLog(pc.Time, null, NullLogger<BlockLog>.Instance), NullLogger<RemoteControlHandler>.Instance);
+        return new CloudSync(api, new CloudSession(api, Link, pc.Time), pc.Supervisor, remote, pc.Outbox, pc.Time, NullLogger.Instance);
+    }
+
     [Fact]
     public async Task FullSyncSendsRequestsAndStatusAppliesCommandsAndSettingsAndUploadsHistory()
     {
@@ -117,11 +124,7 @@ public sealed class CloudTests
                 """),
             _ => new HttpResponseMessage(HttpStatusCode.NoContent),
         });
-        var api = new CloudApi(new HttpClient(server), Endpoint, pc.Time);
-        var remote = new RemoteControlHandler(pc.Supervisor, new BlockLog(pc.Time, null, NullLogger<BlockLog>.Instance), NullLogger<RemoteControlHandler>.Instance);
-        var sync = new CloudSync(api, new CloudSession(api, Link, pc.Time), pc.Supervisor, remote, pc.Outbox, pc.Time, NullLogger.Instance);
-
-        await sync.SyncFullAsync(CancellationToken.None);
+        await NewSync(pc, server).SyncFullAsync(CancellationToken.None);
 
         string[] Bodies(string path) => server.Requests.Where(r => Path(r.Request) == path).Select(r => r.Body).ToArray();
         Assert.Single(Bodies("/auth/v1/token"));
@@ -157,11 +160,7 @@ public sealed class CloudTests
                 """),
             _ => new HttpResponseMessage(HttpStatusCode.NoContent),
         });
-        var api = new CloudApi(new HttpClient(server), Endpoint, pc.Time);
-        var remote = new RemoteControlHandler(pc.Supervisor, new BlockLog(pc.Time, null, NullLogger<BlockLog>.Instance), NullLogger<RemoteControlHandler>.Instance);
-        var sync = new CloudSync(api, new CloudSession(api, Link, pc.Time), pc.Supervisor, remote, pc.Outbox, pc.Time, NullLogger.Instance);
-
-        await sync.SyncFullAsync(CancellationToken.None);
+        await NewSync(pc, server).SyncFullAsync(CancellationToken.None);
 
         string[] Bodies(string path) => server.Requests.Where(r => Path(r.Request) == path).Select(r => r.Body).ToArray();
         var reported = JsonNode.Parse(Assert.Single(Bodies("/rest/v1/rpc/pc_report_settings")))!;
