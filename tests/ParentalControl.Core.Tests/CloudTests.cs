@@ -170,6 +170,32 @@ public sealed class CloudTests
     }
 
     [Fact]
+    public async Task ARecordedTimeRequestIsNotSentAgainWhenItsNotificationCannotBeSent()
+    {
+        using var pc = new SupervisorHarness();
+        pc.Configure();
+        foreach (var id in new[] { "r1", "r2" })
+        {
+            pc.Outbox.EnqueueTimeRequest(new TimeRequestPayload { RequestId = id, Minutes = 10, RequestedAtUtc = pc.Time.GetUtcNow() });
+        }
+        var notifications = 0;
+        var server = new FakeServer((request, _) => Path(request) switch
+        {
+            "/auth/v1/token" => FakeServer.Json("""{ "access_token": "acc", "refresh_token": "ref", "expires_in": 3600 }"""),
+            "/rest/v1/rpc/pc_submit_time_request" => FakeServer.Json("\"req\""),
+            "/functions/v1/notify-time-request" when notifications++ == 0 => throw new HttpRequestException("coupure"),
+            _ => new HttpResponseMessage(HttpStatusCode.NoContent),
+        });
+        var sync = NewSync(pc, server);
+
+        await Assert.ThrowsAsync<CloudException>(() => sync.SyncFastAsync(CancellationToken.None));
+        await sync.SyncFastAsync(CancellationToken.None);
+
+        Assert.Equal(["r1", "r2"], server.Requests.Where(r => Path(r.Request) == "/rest/v1/rpc/pc_submit_time_request")
+            .Select(r => JsonNode.Parse(r.Body)!["p_client_request_id"]!.GetValue<string>()));
+    }
+
+    [Fact]
     public void RealtimeMessagesAreClassifiedAndTheJoinCarriesTheFiltersAndToken()
     {
         var channel = new RealtimeChannel();

@@ -84,6 +84,7 @@ public sealed class CloudSync(
         for (var index = 0; index < pending.Count; index++)
         {
             var request = pending[index];
+            var recorded = false;
             try
             {
                 var token = await session.AccessTokenAsync(cancellationToken).ConfigureAwait(false);
@@ -93,6 +94,7 @@ public sealed class CloudSync(
                     p_minutes = request.Minutes,
                     p_message = request.Message,
                 }, token, cancellationToken).ConfigureAwait(false);
+                recorded = true;
 
                 // Avertissement du parent : best-effort, la demande est déjà
                 // enregistrée — un échec d'envoi ne doit pas la rejouer.
@@ -112,7 +114,7 @@ public sealed class CloudSync(
             catch
             {
                 // Le reste repart à la prochaine passe (la file ne perd rien).
-                outbox.Requeue(pending.Skip(index));
+                outbox.Requeue(pending.Skip(recorded ? index + 1 : index));
                 throw;
             }
         }
