@@ -37,6 +37,7 @@ public sealed class BlocklistTests
             ("! commentaire AdBlock", BlocklistParser.LineKind.Ignored, null),
             ("# commentaire", BlocklistParser.LineKind.Ignored, null),
             ("[Adblock Plus 2.0]", BlocklistParser.LineKind.Ignored, null),
+            ("journal.test##.banniere-pub", BlocklistParser.LineKind.Ignored, null),
             ("   ", BlocklistParser.LineKind.Ignored, null),
             ("203.0.113.7", BlocklistParser.LineKind.Invalid, null),
             ("127.0.0.1 localhost", BlocklistParser.LineKind.Invalid, null),

@@ -87,10 +87,15 @@ public static class BlocklistParser
         {
             return LineKind.Ignored;
         }
-        // Commentaire de fin de ligne ("domaine # raison").
+        // Commentaire de fin de ligne ("domaine # raison") ; collé au domaine, « # » ouvre une règle de
+        // masquage AdBlock ("domaine##.pub"), qui ne bloque aucun site.
         int comment = trimmed.IndexOf('#');
         if (comment > 0)
         {
+            if (!char.IsWhiteSpace(trimmed[comment - 1]))
+            {
+                return LineKind.Ignored;
+            }
             trimmed = trimmed[..comment].TrimEnd();
         }
         // Syntaxe ABP : "||domaine^" ou "||domaine^$options".
