@@ -55,6 +55,8 @@ public partial class SetupWizardWindow : Window
 
         AgeChoices.ItemsSource = SetupPresets.AgeGroups;
         ShowStep(0);
+        // Closed from the title bar once applied: still done, so the caller reloads what was saved.
+        Closing += (_, _) => DialogResult = _current == _steps.Length - 1;
     }
 
     public bool OpenSettingsAfterwards { get; private set; }
