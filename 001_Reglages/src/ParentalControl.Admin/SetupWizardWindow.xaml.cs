@@ -183,7 +183,7 @@ public partial class SetupWizardWindow : Window
             return Check(null);                         // keep the current code
 
         if (!PinFormat.IsValid(PinBox.Password))
-            return Check("Le code doit contenir de 6 à 12 chiffres.");
+            return Check(PinFormat.Description);
         return Check(PinBox.Password != PinConfirmBox.Password ? "Les deux codes sont différents." : null);
     }
 

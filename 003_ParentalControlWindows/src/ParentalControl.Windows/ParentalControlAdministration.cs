@@ -9,6 +9,7 @@ using ParentalControl.Core.Cloud;
 using ParentalControl.Core.Filtering;
 using ParentalControl.Core.Relay;
 using ParentalControl.Core.Security;
+using ParentalControl.Core.Sessions;
 using ParentalControl.Core.Setup;
 using ParentalControl.Core.Storage;
 using ParentalControl.Core.Supervision;
@@ -20,7 +21,7 @@ namespace ParentalControl.Windows;
 /// </summary>
 public sealed class ParentalControlAdministration
 {
-    public const string ServiceName = "ParentalControl";
+    public const string ServiceName = ServiceRegistration.ServiceName;
     public const string BlockLogFileName = "blocages.dat";
     private const string ServiceRegistryKey =
         @"SYSTEM\CurrentControlSet\Services\" + ServiceName;
@@ -39,7 +40,7 @@ public sealed class ParentalControlAdministration
         DataDirectory = dataDirectory;
         SecureDataDirectory.EnsureCreated(dataDirectory);
         _store = new ProtectedJsonStore<StoredConfiguration>(
-            Path.Combine(dataDirectory, "config.dat"),
+            Path.Combine(dataDirectory, FileSupervisorStorage.ConfigurationFileName),
             new DpapiProtector());
     }
 
@@ -60,10 +61,10 @@ public sealed class ParentalControlAdministration
         {
             using var document = JsonDocument.Parse(File.ReadAllText(serviceAppSettingsPath), new JsonDocumentOptions
             { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
-            if (!document.RootElement.TryGetProperty(ServiceName, out var section)) return null;
+            if (!document.RootElement.TryGetProperty(ServiceOptions.SectionName, out var section)) return null;
             string? Read(string name) =>
                 section.TryGetProperty(name, out var value) ? value.GetString() : null;
-            return CloudEndpoint.TryCreate(Read("CloudUrl"), Read("CloudAnonKey"), allowInsecureLoopback: false);
+            return CloudEndpoint.TryCreate(Read(nameof(ServiceOptions.CloudUrl)), Read(nameof(ServiceOptions.CloudAnonKey)), allowInsecureLoopback: false);
         }
         catch (JsonException) { return null; }
     }
@@ -85,7 +86,7 @@ public sealed class ParentalControlAdministration
                     CommentHandling = JsonCommentHandling.Skip,
                     AllowTrailingCommas = true,
                 });
-                if (document.RootElement.TryGetProperty(ServiceName, out var section)
+                if (document.RootElement.TryGetProperty(ServiceOptions.SectionName, out var section)
                     && section.TryGetProperty(nameof(ServiceOptions.DataDirectory), out var value)
                     && value.GetString() is { Length: > 0 } configured)
                 {
@@ -261,7 +262,7 @@ public sealed class ParentalControlAdministration
         }
 
         // Un même fichier importé remplace le précédent.
-        Blocklists.Save("importee", result.Domains, new BlocklistInfo
+        Blocklists.Save(BlocklistCatalog.ImportedKey, result.Domains, new BlocklistInfo
         {
             UpdatedUtc = DateTimeOffset.UtcNow,
             Source = Path.GetFileName(filePath),
@@ -284,7 +285,7 @@ public sealed class ParentalControlAdministration
     {
         try
         {
-            Blocklists.Delete("importee");
+            Blocklists.Delete(BlocklistCatalog.ImportedKey);
             return AdminResult.Ok("Liste importée retirée. Le changement s'applique dans la minute.");
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
@@ -296,7 +297,7 @@ public sealed class ParentalControlAdministration
     public AdminResult SetPin(string pin, string confirmation)
     {
         if (!PinFormat.IsValid(pin))
-            return AdminResult.Fail(["Le code doit contenir de 6 à 12 chiffres."]);
+            return AdminResult.Fail([PinFormat.Description]);
         if (pin != confirmation)
             return AdminResult.Fail(["Les deux saisies sont différentes. Aucun changement."]);
 
@@ -411,7 +412,7 @@ public sealed class ParentalControlAdministration
     }
 
     private ProtectedJsonStore<RelayClientSettings> RelayStore => new(
-        Path.Combine(DataDirectory, "relais.dat"), new DpapiProtector());
+        Path.Combine(DataDirectory, RelayClientSettings.FileName), new DpapiProtector());
 
     /// <summary>
     /// Valeurs de liaison au serveur relais de ce PC, déjà chiffrées au repos. Renvoie
@@ -445,7 +446,7 @@ public sealed class ParentalControlAdministration
     }
 
     private ProtectedJsonStore<CloudLink> CloudStore => new(
-        Path.Combine(DataDirectory, "drarotec-cloud.dat"), new DpapiProtector());
+        Path.Combine(DataDirectory, CloudLink.FileName), new DpapiProtector());
 
     /// <summary>
     /// Liaison Drarotec en ligne de ce PC, déjà chiffrée au repos. <c>null</c> si le PC n'est
@@ -543,7 +544,7 @@ public sealed class ParentalControlAdministration
         ]);
     }
 
-    private string EmergencyFile => Path.Combine(DataDirectory, "DESACTIVER");
+    private string EmergencyFile => Path.Combine(DataDirectory, FileEmergencySwitch.FileName);
 
     public bool IsEmergencyStopActive() => File.Exists(EmergencyFile);
 

@@ -117,7 +117,7 @@ public static partial class BrowserPolicyBuilder
             values.Add(new RegistryPolicyValue(firefoxKey + @"\Proxy", "Locked", "1", PolicyValueKind.DWord));
             // Couvre aussi IE/WebView via l'interface des paramètres réseau.
             values.Add(new RegistryPolicyValue(
-                @"Software\Policies\Microsoft\Internet Explorer\Control Panel",
+                BrowserPolicySet.WindowsProxyKey,
                 "Proxy",
                 "1",
                 PolicyValueKind.DWord));
@@ -135,12 +135,12 @@ public static partial class BrowserPolicyBuilder
         if (options.BlockVpn)
         {
             values.Add(new RegistryPolicyValue(
-                @"Software\Policies\Microsoft\Windows\Network Connections",
+                BrowserPolicySet.NetworkConnectionsKey,
                 "NC_RasConnect",
                 "0",
                 PolicyValueKind.DWord));
             values.Add(new RegistryPolicyValue(
-                @"Software\Policies\Microsoft\Windows\Network Connections",
+                BrowserPolicySet.NetworkConnectionsKey,
                 "NC_NewConnectionWizard",
                 "0",
                 PolicyValueKind.DWord));

@@ -33,7 +33,7 @@ public sealed class CompiledWebFilter
         _listKeys = (config.Categories ?? [])
             .Where(key => BlocklistCatalog.Find(key) is not null)
             .Distinct(StringComparer.Ordinal)
-            .Append("importee")
+            .Append(BlocklistCatalog.ImportedKey)
             .Select(key => (key, BlocklistCatalog.LabelOf(key)))
             .ToArray();
         Mode = config.Mode;

@@ -91,8 +91,8 @@ public static class WebFilterValidator
             return;
         }
 
-        if (options.AllowedExtensions.Count > 200 || options.ExtraBlockedApplications.Count > 200)
-            errors.Add($"antiBypass : {200} éléments au maximum par liste.");
+        if (options.AllowedExtensions.Count > AntiBypassOptions.MaxListEntries || options.ExtraBlockedApplications.Count > AntiBypassOptions.MaxListEntries)
+            errors.Add($"antiBypass : {AntiBypassOptions.MaxListEntries} éléments au maximum par liste.");
 
         foreach (var id in options.AllowedExtensions)
         {

@@ -6,7 +6,7 @@ namespace ParentalControl.Core.Security;
 /// <summary>Stored form of a hashed PIN.</summary>
 public sealed class PinHash
 {
-    public string Algorithm { get; set; } = "PBKDF2-SHA256";
+    public string Algorithm { get; set; } = PinHasher.AlgorithmName;
 
     public int Iterations { get; set; }
 

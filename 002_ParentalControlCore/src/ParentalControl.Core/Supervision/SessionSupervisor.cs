@@ -282,7 +282,7 @@ public sealed class SessionSupervisor
     {
         lock (_sync)
         {
-            if (minutes is < 1 or > 240)
+            if (minutes is < 1 or > RelayProtocol.MaxGrantMinutes)
                 return new GrantResult(GrantOutcome.InvalidRequest, "Durée demandée invalide.");
 
             long timestamp = _time.GetTimestamp();
@@ -687,7 +687,7 @@ public sealed class SessionSupervisor
         bool redirected = _webFilter.IsResolverListening;
         if (redirected)
         {
-            SafeCall(() => _systemDns.EnsureRedirected(filterConfig.UpstreamDnsServers.FirstOrDefault() ?? "1.1.1.1"),
+            SafeCall(() => _systemDns.EnsureRedirected(filterConfig.UpstreamDnsServers.FirstOrDefault() ?? WebFilterConfig.DefaultUpstreamDnsServers[0]),
                 "redirection du DNS");
         }
         else
