@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
 using ParentalControl.Core.Blocklists;
+using ParentalControl.Core.Cloud;
 using ParentalControl.Core.Configuration;
 using ParentalControl.Core.Editing;
 using ParentalControl.Core.Filtering;
@@ -33,7 +34,7 @@ public partial class MainWindow : Window
 
     private System.Windows.Threading.DispatcherTimer? _cloudPoll;
 
-    private ParentalControl.Core.Cloud.CloudPairingTicket? _cloudTicket;
+    private CloudPairingTicket? _cloudTicket;
 
     public ScheduleEditModel Schedule { get; private set; } = ScheduleEditModel.FromConfig(null);
 
@@ -73,7 +74,7 @@ public partial class MainWindow : Window
     internal static string DefaultDataDirectory() => ParentalControlAdministration.ResolveDataDirectory(ServiceAppSettings);
 
     /// <summary>Serveur Drarotec en ligne, s'il est inscrit dans l'installation.</summary>
-    internal static ParentalControl.Core.Cloud.CloudEndpoint? DefaultCloud() => ParentalControlAdministration.ResolveCloud(ServiceAppSettings);
+    internal static CloudEndpoint? DefaultCloud() => ParentalControlAdministration.ResolveCloud(ServiceAppSettings);
 
     private static string ServiceAppSettings => Path.Combine(AppContext.BaseDirectory, "..", "Service", "appsettings.json");
 
@@ -283,7 +284,7 @@ public partial class MainWindow : Window
                 "Protection suspendue (arrêt d'urgence)",
                 "Aucune règle ne s'applique pour l'instant.",
                 ProtectionAction.EndEmergencyStop,
-                (string?)"Réactiver"),
+                "Réactiver"),
             (_, ServiceState.NotInstalled) => (
                 "Protection non installée",
                 "Réinstallez Drarotec avec son programme d'installation.",
@@ -707,7 +708,7 @@ public partial class MainWindow : Window
         {
             ShowCloudTicket(await _administration.StartCloudPairingAsync());
         }
-        catch (ParentalControl.Core.Cloud.CloudException ex)
+        catch (CloudException ex)
         {
             ShowError(ex.Message);
         }
@@ -718,7 +719,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Affiche le QR code et attend que les parents scannent avec l'appareil photo de leur téléphone.</summary>
-    internal void ShowCloudTicket(ParentalControl.Core.Cloud.CloudPairingTicket ticket)
+    internal void ShowCloudTicket(CloudPairingTicket ticket)
     {
         _cloudTicket = ticket;
         CloudQrImage.Source = QrImage(ticket.QrPayload);
@@ -746,18 +747,18 @@ public partial class MainWindow : Window
             var result = await _administration.PollCloudPairingAsync(ticket);
             switch (result.State)
             {
-                case ParentalControl.Core.Cloud.CloudPairingState.Paired:
+                case CloudPairingState.Paired:
                     StopCloudPairing();
                     RefreshRelay();
                     SetStatus($"✔ {result.Message} Le service s'y connecte dans les 30 secondes.");
                     return;
-                case ParentalControl.Core.Cloud.CloudPairingState.Failed:
+                case CloudPairingState.Failed:
                     StopCloudPairing();
                     ShowError(result.Message);
                     return;
             }
         }
-        catch (ParentalControl.Core.Cloud.CloudException ex)
+        catch (CloudException ex)
         {
             CloudPairingStatus.Text = ex.Message;
         }

@@ -49,7 +49,7 @@ public partial class SetupWizardWindow : Window
         ExistingAccountBox.ItemsSource = accounts;
         string? configured = stored?.Schedule.ChildAccount.UserName;
         ExistingAccountBox.SelectedItem = accounts.FirstOrDefault(a =>
-            string.Equals(a, configured, System.StringComparison.OrdinalIgnoreCase)) ?? accounts.FirstOrDefault();
+            string.Equals(a, configured, StringComparison.OrdinalIgnoreCase)) ?? accounts.FirstOrDefault();
         UseExistingChoice.IsEnabled = accounts.Count > 0;
         (accounts.Count > 0 ? UseExistingChoice : CreateChoice).IsChecked = true;
 
@@ -207,7 +207,7 @@ public partial class SetupWizardWindow : Window
         {
             string child = ChildName;
 
-            if (CreateChoice.IsChecked == true && !SafeListAllAccounts().Contains(child, System.StringComparer.OrdinalIgnoreCase))
+            if (CreateChoice.IsChecked == true && !SafeListAllAccounts().Contains(child, StringComparer.OrdinalIgnoreCase))
             {
                 AdminResult created = ParentalControlAdministration.CreateChildAccount(child, NewAccountPasswordBox.Password);
                 if (!Check(created.Success ? null : string.Join(" ", created.Messages))) return;
@@ -236,7 +236,7 @@ public partial class SetupWizardWindow : Window
             DoneText.Text = "Les horaires et le filtrage s'appliquent dans les secondes qui viennent. Les listes de sites se téléchargent en arrière-plan (quelques minutes).";
             ShowStep(_steps.Length - 1);
         }
-        catch (System.Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             Check("Enregistrement impossible : " + ex.Message);
         }
@@ -268,7 +268,7 @@ public partial class SetupWizardWindow : Window
     private static IReadOnlyList<LocalAccount> SafeAccounts()
     {
         try { return LocalAccounts.List(); }
-        catch (System.Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
         {
             return Array.Empty<LocalAccount>();
         }

@@ -61,7 +61,7 @@ public sealed class PipeRequestHandler
     }
 
     /// <summary>"Filtre web actif" or "Filtre web suspendu jusqu'à 18:45", or null when unavailable.</summary>
-    private static string? DescribeWebFilter(ParentalControl.Core.Supervision.WebFilterStatus? filter)
+    private static string? DescribeWebFilter(WebFilterStatus? filter)
     {
         if (filter is null)
         {

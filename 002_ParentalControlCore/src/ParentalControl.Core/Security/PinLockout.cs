@@ -82,7 +82,7 @@ public sealed class PinAttemptLimiter
     internal TimeSpan LockoutDuration(int previousLockouts)
     {
         var exponent = Math.Pow(2, Math.Min(previousLockouts, 20));
-        var seconds = Math.Min(_policy.BaseLockout.Ticks * exponent, _policy.MaxLockout.Ticks);
-        return TimeSpan.FromTicks((long)seconds);
+        var ticks = Math.Min(_policy.BaseLockout.Ticks * exponent, _policy.MaxLockout.Ticks);
+        return TimeSpan.FromTicks((long)ticks);
     }
 }

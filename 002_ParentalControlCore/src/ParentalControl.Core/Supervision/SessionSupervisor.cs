@@ -599,7 +599,7 @@ public sealed class SessionSupervisor
         return TimeSpan.Zero;
     }
 
-    public ParentalControl.Core.Configuration.StoredConfiguration? GetConfiguration()
+    public StoredConfiguration? GetConfiguration()
     {
         lock (_sync)
         {
@@ -820,7 +820,7 @@ public sealed class SessionSupervisor
     /// <summary>
     /// Exécute une action en consignant son erreur au lieu de la propager.
     /// </summary>
-    private void SafeCall(System.Action action, string description)
+    private void SafeCall(Action action, string description)
     {
         try
         {
