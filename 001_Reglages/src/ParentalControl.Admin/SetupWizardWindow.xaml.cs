@@ -134,7 +134,7 @@ public partial class SetupWizardWindow : Window
 
     private void OnCloseClick(object sender, RoutedEventArgs e)
     {
-        DialogResult = _current == _steps.Length - 1;
+        Close();
     }
 
     // --- Steps --------------------------------------------------------------
