@@ -79,7 +79,7 @@ public sealed class BlockLog : IBlockRecorder
         {
             return _entries.Values.Where(e => e.Day >= firstDay)
                 .OrderByDescending(e => e.Day).ThenByDescending(e => e.Count)
-                .ThenBy(e => e.Domain, StringComparer.Ordinal).ToList();
+                .ThenBy(e => e.Domain, StringComparer.Ordinal).Select(Copy).ToList();
         }
     }
 
@@ -91,7 +91,7 @@ public sealed class BlockLog : IBlockRecorder
         {
             var pruned = Prune();
             if (!_dirty && !pruned) return;
-            data = new BlockLogData { Entries = _entries.Values.ToList() };
+            data = new BlockLogData { Entries = _entries.Values.Select(Copy).ToList() };
             _dirty = false;
         }
         try
@@ -104,6 +104,12 @@ public sealed class BlockLog : IBlockRecorder
             lock (_sync) { _dirty = true; }
         }
     }
+
+    /// <summary>Copie prise sous le verrou : Record modifie les entrées vivantes.</summary>
+    static BlockLogEntry Copy(BlockLogEntry e) => new()
+    {
+        Domain = e.Domain, Day = e.Day, Count = e.Count, List = e.List, LastBlockedUtc = e.LastBlockedUtc,
+    };
 
     bool Prune()
     {
