@@ -119,7 +119,8 @@ public sealed class ParentalControlAdministration
             return AdminResult.Fail(
                 [$"Le compte Windows « {schedule.ChildAccount.UserName} » n'existe pas sur cet ordinateur."]);
 
-        if (sid.Equals(WindowsIdentity.GetCurrent().User?.Value, StringComparison.OrdinalIgnoreCase))
+        using var current = WindowsIdentity.GetCurrent();
+        if (sid.Equals(current.User?.Value, StringComparison.OrdinalIgnoreCase))
             return AdminResult.Fail(
                 ["Le compte enfant ne peut pas être le compte administrateur que vous utilisez actuellement."]);
 
